@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+
+namespace ElementalKingdoms.helpers
+{
+    public static class ListExtensions
+    {
+        /// <summary>
+        /// Fisher-Yates shuffle in place, with this thread's Random.
+        /// </summary>
+        public static void Shuffle<T>(this IList<T> list)
+        {
+            for (int i = list.Count - 1; i > 0; i--)
+            {
+                int j = ThreadSafeRandom.ThisThreadsRandom.Next(i + 1);
+                T tmp = list[i];
+                list[i] = list[j];
+                list[j] = tmp;
+            }
+        }
+    }
+}
