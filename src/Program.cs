@@ -225,20 +225,24 @@ namespace ElementalKingdoms
         private static void Tower(int mapStageId, int layer, int index)
         {
             ServerCommunicator com = ServerCommunicator.Create(true);
-            JObject tower = com.SelectTower(mapStageId);
-            Console.WriteLine("Tower {0}: {1}", mapStageId, tower["data"]);
-            JObject floor = com.EnterTowerFloor(mapStageId, layer);
-            Console.WriteLine("Floor {0}: {1}", layer, floor["data"]);
+            Console.WriteLine("Tower {0}: {1}", mapStageId, Data(com.SelectTower(mapStageId)).ToString(Newtonsoft.Json.Formatting.None));
+            Console.WriteLine("Floor {0}: {1}", layer, Data(com.EnterTowerFloor(mapStageId, layer)).ToString(Newtonsoft.Json.Formatting.None));
             PrintBattle(com.FightTowerBattle(mapStageId, layer, index));
         }
 
-        private static void PrintBattle(JObject json)
+        private static JToken Data(JObject json)
         {
             if (json["status"].Value<int>() != 1)
             {
                 throw new InvalidOperationException("the server refused: " + json["message"]);
             }
-            Console.WriteLine("Battle {0}: {1}", json["data"]["BattleId"], json["data"]["Win"].Value<int>() == 1 ? "won" : "lost");
+            return json["data"];
+        }
+
+        private static void PrintBattle(JObject json)
+        {
+            JToken data = Data(json);
+            Console.WriteLine("Battle {0}: {1}", data["BattleId"], data["Win"].Value<int>() == 1 ? "won" : "lost");
         }
 
         private static List<int> Ids(string list)
