@@ -112,9 +112,16 @@ namespace GameServerStandIn
                 {
                     Request request = Read(stream);
                     Response response;
-                    lock (this)
+                    try
                     {
-                        response = Route(request);
+                        lock (this)
+                        {
+                            response = Route(request);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        response = new Response() { Status = 500, ContentType = "text/plain", Body = Encoding.UTF8.GetBytes(e.Message) };
                     }
                     StringBuilder head = new StringBuilder();
                     head.AppendFormat("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\nConnection: close\r\n",
@@ -123,8 +130,17 @@ namespace GameServerStandIn
                     byte[] headBytes = Encoding.ASCII.GetBytes(head.Append("\r\n").ToString());
                     stream.Write(headBytes, 0, headBytes.Length);
                     stream.Write(response.Body, 0, response.Body.Length);
+                    // A graceful close: stop sending, then wait for the client to close its side.
+                    client.Client.Shutdown(SocketShutdown.Send);
+                    client.ReceiveTimeout = 5000;
+                    while (stream.Read(headBytes, 0, headBytes.Length) > 0)
+                    {
+                    }
                 }
                 catch (IOException)
+                {
+                }
+                catch (SocketException)
                 {
                 }
             }
