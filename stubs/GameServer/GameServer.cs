@@ -103,44 +103,38 @@ namespace GameServerStandIn
             public List<string> Cookies = new List<string>();
         }
 
+        /// <summary>Answers the connection's requests in turn until the client closes it.</summary>
         private void Serve(TcpClient client)
         {
+            client.NoDelay = true;
             using (client)
             using (NetworkStream stream = client.GetStream())
             {
                 try
                 {
-                    Request request = Read(stream);
-                    Response response;
-                    try
+                    for (Request request = Read(stream); request != null; request = Read(stream))
                     {
-                        lock (this)
+                        Response response;
+                        try
                         {
-                            response = Route(request);
+                            lock (this)
+                            {
+                                response = Route(request);
+                            }
                         }
-                    }
-                    catch (Exception e)
-                    {
-                        response = new Response() { Status = 500, ContentType = "text/plain", Body = Encoding.UTF8.GetBytes(e.Message) };
-                    }
-                    StringBuilder head = new StringBuilder();
-                    head.AppendFormat("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\nConnection: close\r\n",
-                        response.Status, response.Status == 200 ? "OK" : "Error", response.ContentType, response.Body.Length);
-                    response.Cookies.ForEach(c => head.AppendFormat("Set-Cookie: {0}; path=/\r\n", c));
-                    byte[] headBytes = Encoding.ASCII.GetBytes(head.Append("\r\n").ToString());
-                    stream.Write(headBytes, 0, headBytes.Length);
-                    stream.Write(response.Body, 0, response.Body.Length);
-                    // A graceful close: stop sending, then wait for the client to close its side.
-                    client.Client.Shutdown(SocketShutdown.Send);
-                    client.ReceiveTimeout = 5000;
-                    while (stream.Read(headBytes, 0, headBytes.Length) > 0)
-                    {
+                        catch (Exception e)
+                        {
+                            response = new Response() { Status = 500, ContentType = "text/plain", Body = Encoding.UTF8.GetBytes(e.Message) };
+                        }
+                        StringBuilder head = new StringBuilder();
+                        head.AppendFormat("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\n",
+                            response.Status, response.Status == 200 ? "OK" : "Error", response.ContentType, response.Body.Length);
+                        response.Cookies.ForEach(c => head.AppendFormat("Set-Cookie: {0}; path=/\r\n", c));
+                        byte[] bytes = Encoding.ASCII.GetBytes(head.Append("\r\n").ToString()).Concat(response.Body).ToArray();
+                        stream.Write(bytes, 0, bytes.Length);
                     }
                 }
                 catch (IOException)
-                {
-                }
-                catch (SocketException)
                 {
                 }
             }
@@ -157,9 +151,14 @@ namespace GameServerStandIn
             return Encoding.ASCII.GetString(line.ToArray());
         }
 
+        /// <summary>The next request, or null when the client has closed the connection.</summary>
         private static Request Read(Stream stream)
         {
             string[] requestLine = ReadLine(stream).Split(' ');
+            if (requestLine.Length < 3)
+            {
+                return null;
+            }
             var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (string line = ReadLine(stream); line.Length > 0; line = ReadLine(stream))
             {
