@@ -33,6 +33,8 @@ namespace ElementalKingdoms.Tests
             Assert.Contains("Loaded 10 cards", Run(0, "sync", "--guest"));
             // The saved DeviceId brings the same guest back: no second nickname.
             Assert.DoesNotContain("Registering nickname", Run(0, "sync", "--guest"));
+            // The account's player is another one: the guest never signed in with the account form.
+            Assert.Contains("Registering nickname", Run(0, "sync"));
         }
 
         [Fact]
@@ -99,6 +101,7 @@ namespace ElementalKingdoms.Tests
         {
             Assert.Contains("Card group 1: {\"GroupId\":1,\"UserCardIds\":\"3_1\",\"UserRuneIds\":\"\",\"IsDefault\":1}", Run(0, "deck", "1", "3,1"));
             Assert.Contains("error: Duplicate ids found", Run(1, "deck", "1", "2,2"));
+            Assert.Contains("error: Invalid id found", Run(1, "deck", "1", "3", "0"));
             Assert.Contains("\"UserCardIds\":\"3_1\"", Run(0, "deck", "1", "1,99"));
         }
 
