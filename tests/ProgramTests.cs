@@ -55,7 +55,10 @@ namespace ElementalKingdoms.Tests
             Assert.Contains("1000 battles: won", again);
             Assert.Contains("defender Lvl 10 [Frost Warden lv6, Ember Knight lv6, Wind Archer lv6, Oak Sentinel lv5] [Spring Breeze lv1]", again);
             Assert.Contains("defender Lvl 40 [Stone Giant lv10", Run(0, "simulate", "30:2_10,4_10", "league:Korvin"));
-            Assert.Contains("merit avg", Run(0, "counterdeck", "30:2_10", "30:9_10"));
+            // Against the demon's hero damage and for resurrection, the pool's cards over 1500 HP are listed.
+            string counter = Run(0, "counterdeck", "30:2_10", "30:9_10");
+            Assert.Contains("Oak Sentinel\nMire Witch\n500 battles", counter);
+            Assert.Contains("attacker Lvl 30 [Oak Sentinel lv10" + string.Concat(Enumerable.Repeat(", Santa's helper lv10", 10)) + "]", counter);
             Assert.Equal("error: unknown map stage 99 level 1", Run(1, "simulate", "30:2_10", "stage:99:1").Trim());
         }
 
