@@ -20,19 +20,23 @@ namespace ElementalKingdoms
             + " | deck GROUPID USERCARDIDS [USERRUNEIDS] | daily | tutorial;"
             + " a deck is stage:MAPSTAGEDETAILID:LEVEL, league:NICKNAME or LEVEL:CARDS[:RUNES[:NICKNAME]]";
 
-        static int Main(string[] args)
+        static void Main(string[] args)
         {
             log4net.Config.XmlConfigurator.Configure();
+            int exitCode;
             try
             {
                 Directory.CreateDirectory("cache");
-                return Run(args);
+                exitCode = Run(args);
             }
             catch (Exception e)
             {
                 Console.Error.WriteLine("error: " + e.Message.Replace(Environment.NewLine, " "));
-                return 1;
+                exitCode = 1;
             }
+            // Returning from Main lets Mono's shutdown wait, up to a minute, for an idle thread-pool
+            // worker after web requests; Environment.Exit ends the process at once.
+            Environment.Exit(exitCode);
         }
 
         private static int Run(string[] args)

@@ -83,7 +83,7 @@ namespace GameServerStandIn
                 TcpClient client;
                 try { client = listener.AcceptTcpClient(); }
                 catch (SocketException) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Serve(client));
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }
 
@@ -102,7 +102,10 @@ namespace GameServerStandIn
             public List<string> Cookies = new List<string>();
         }
 
-        /// <summary>Answers the connection's requests in turn until the client closes it.</summary>
+        /// <summary>
+        /// Answers one request a connection. Through a proxy, Mono's client keeps a connection
+        /// alive unless Proxy-Connection says close, so both headers say so.
+        /// </summary>
         private void Serve(TcpClient client)
         {
             client.NoDelay = true;
@@ -111,27 +114,29 @@ namespace GameServerStandIn
             {
                 try
                 {
-                    for (Request request = Read(stream); request != null; request = Read(stream))
+                    Request request = Read(stream);
+                    if (request == null)
                     {
-                        Response response;
-                        try
-                        {
-                            lock (this)
-                            {
-                                response = Route(request);
-                            }
-                        }
-                        catch (Exception e)
-                        {
-                            response = new Response() { Status = 500, ContentType = "text/plain", Body = Encoding.UTF8.GetBytes(e.Message) };
-                        }
-                        StringBuilder head = new StringBuilder();
-                        head.AppendFormat("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\n",
-                            response.Status, response.Status == 200 ? "OK" : "Error", response.ContentType, response.Body.Length);
-                        response.Cookies.ForEach(c => head.AppendFormat("Set-Cookie: {0}; path=/\r\n", c));
-                        byte[] bytes = Encoding.ASCII.GetBytes(head.Append("\r\n").ToString()).Concat(response.Body).ToArray();
-                        stream.Write(bytes, 0, bytes.Length);
+                        return;
                     }
+                    Response response;
+                    try
+                    {
+                        lock (this)
+                        {
+                            response = Route(request);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        response = new Response() { Status = 500, ContentType = "text/plain", Body = Encoding.UTF8.GetBytes(e.Message) };
+                    }
+                    StringBuilder head = new StringBuilder();
+                    head.AppendFormat("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\nConnection: close\r\nProxy-Connection: close\r\n",
+                        response.Status, response.Status == 200 ? "OK" : "Error", response.ContentType, response.Body.Length);
+                    response.Cookies.ForEach(c => head.AppendFormat("Set-Cookie: {0}; path=/\r\n", c));
+                    byte[] bytes = Encoding.ASCII.GetBytes(head.Append("\r\n").ToString()).Concat(response.Body).ToArray();
+                    stream.Write(bytes, 0, bytes.Length);
                 }
                 catch (IOException)
                 {
