@@ -58,7 +58,7 @@ namespace ElementalKingdoms.Tests
         /// Puts the stand-in's game data files where ServerCommunicator saves them, in a new working
         /// folder, and loads them with JsonLoader.
         /// </summary>
-        public static string LoadGameData()
+        public static void LoadGameData()
         {
             string dir = NewFolder();
             foreach (var file in new[] { "cards:cards", "skills:skills", "runes:allrunes", "mapstages:mapstages", "league:leagueinfo" }.Select(x => x.Split(':')))
@@ -71,7 +71,6 @@ namespace ElementalKingdoms.Tests
             JsonLoader.LoadRunes();
             JsonLoader.LoadMapstages();
             JsonLoader.LoadLeague();
-            return dir;
         }
     }
 }
