@@ -107,7 +107,7 @@ namespace ElementalKingdoms.core
             get { return ActiveSkills().Exists(x => x.Type == SkillType.Resurrection && x.AffectType == (int)AffectType.Reanimate); }
         }
 
-        private bool HasSkill(SkillType type)
+        public bool HasSkill(SkillType type)
         {
             return ActiveSkills().Exists(x => x.Type == type);
         }

@@ -101,7 +101,7 @@ namespace ElementalKingdoms.core
                     }
                     break;
                 case SkillType.HeroDamage:
-                    BattleCard guard = opponent.Battlefield.All.Find(x => x.ActiveSkills().Exists(s => s.Type == SkillType.Guard));
+                    BattleCard guard = opponent.Battlefield.All.Find(x => x.HasSkill(SkillType.Guard));
                     if (guard != null)
                     {
                         log.DebugFormat("{0} guards its hero", guard);
