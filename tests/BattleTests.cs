@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ElementalKingdoms.core;
 using ElementalKingdoms.Properties;
 using ElementalKingdoms.tools;
@@ -28,6 +29,12 @@ namespace ElementalKingdoms.Tests
         private static BattleCard Card(int id, int level, int skillNew = 0)
         {
             return new BattleCard(new UserCard() { CardId = id, Level = level, SkillNew = skillNew });
+        }
+
+        /// <summary>Runs one of the battle's own steps, as Round runs it.</summary>
+        private static void Step(Battle battle, string name, params object[] args)
+        {
+            typeof(Battle).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(battle, args);
         }
 
         private static Battle Fight(User attacker, User defender)
@@ -113,6 +120,7 @@ namespace ElementalKingdoms.Tests
             Assert.Equal(40, MultiBattleExecutor.Results.Single().Iterations);
             Assert.True(MultiBattleExecutor.Results[0].IsSameFight(merged));
             Assert.False(new BattleResult(0, attacker, Player(10, "5_6,1_5")).IsSameFight(merged));
+            Assert.Single(new HashSet<ResultPlayer>() { MultiBattleExecutor.Results[0].Defender, merged.Defender });
         }
 
         [Fact]
@@ -209,6 +217,58 @@ namespace ElementalKingdoms.Tests
             Assert.Contains(caster.ActiveSkills(), x => x.Type == SkillType.CounterAttack);
             caster.ClearRuneSkills();
             Assert.DoesNotContain(caster.ActiveSkills(), x => x.Type == SkillType.CounterAttack);
+        }
+
+        [Fact]
+        public void Support_auras_reach_their_targets_only_and_leave_with_their_source()
+        {
+            // Round 1 placed nothing, so the defender plays next on empty fields.
+            Battle battle = new Battle(Player(30, "4_10"), Player(30, "4_10"));
+            // Vitality 100 for neighbours, Forest Force 60 (SkillNew 5) for Forest cards.
+            BattleCard source = Card(2, 0, 5), giant = Card(4, 0), crazed = Card(2, 0, 11);
+            foreach (BattleCard card in new[] { source, giant, crazed })
+            {
+                Step(battle, "ToBattlefield", card, battle.DefendPlayer);
+            }
+            Assert.Equal(0, source.BonusSkillHP);
+            Assert.Equal(200, giant.BonusSkillHP);
+            Assert.Equal(60, crazed.BonusSkillAttack);
+            // A hit sets off the Forest card's craze (Craze 40, SkillNew 11).
+            Step(battle, "Attack", 2, Card(1, 0), crazed);
+            Assert.Equal(crazed.BaseHP - 200, crazed.CurrentHP);
+            source.CurrentHP = 0;
+            Assert.Equal(100, giant.BonusSkillHP);
+            Assert.Equal(0, crazed.BonusSkillAttack);
+            Assert.Equal(40 + 250, crazed.CurrentTotalAttack);
+        }
+
+        [Fact]
+        public void A_multistrike_side_hit_that_deals_no_damage_sets_off_nothing()
+        {
+            Battle battle = new Battle(Player(30, "4_10"), Player(30, "4_10"));
+            // Parry 60 takes the 40 that the middle card took off each side card: their
+            // counterattacks (SkillNew 3) don't fire.
+            foreach (int skillNew in new[] { 3, 0, 3 })
+            {
+                battle.AttackPlayer.Battlefield.Add(Card(2, 5, skillNew));
+            }
+            BattleCard archer = Card(6, 5);
+            archer.CurrentAttack = 100;
+            Step(battle, "Attack", 1, archer, battle.AttackPlayer.Battlefield[1]);
+            Assert.Equal(battle.AttackPlayer.Battlefield[1].BaseHP - 40, battle.AttackPlayer.Battlefield[1].CurrentHP);
+            Assert.Equal(archer.BaseHP, archer.CurrentHP);
+        }
+
+        [Fact]
+        public void A_full_hand_draws_no_more_cards()
+        {
+            Battle battle = new Battle(Player(30, "4_10"), Player(30, "4_10,4_10,4_10,4_10,4_10,4_10,4_10"));
+            BattleUser defender = battle.DefendPlayer;
+            defender.Hand.AddRange(defender.Deck.Take(Battle.MAX_HAND_SIZE));
+            defender.Deck.RemoveRange(0, Battle.MAX_HAND_SIZE);
+            Step(battle, "DrawCard");
+            Assert.Equal(Battle.MAX_HAND_SIZE, defender.Hand.Count);
+            Assert.Equal(2, defender.Deck.Count);
         }
     }
 }

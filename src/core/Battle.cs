@@ -237,7 +237,7 @@ namespace ElementalKingdoms.core
                     }
 
                     // it may change because of some skills ... so refetch it if needed
-                    if (i <= TargetPlayer.Battlefield.Count)
+                    if (i < TargetPlayer.Battlefield.Count)
                     {
                         if (TargetPlayer.Battlefield[i] != defendingCard)
                         {
@@ -558,8 +558,8 @@ namespace ElementalKingdoms.core
                 {
                     log.DebugFormat("Craze - increasing damage by {0} (skill id: {1})", 
                         skill.AffectValue, skill.GetHashCode());
-                    // The skill's hash is recorded so CleanupBuffs can tell craze attack from
-                    // support attack on this card.
+                    // The skill's hash is recorded among the craze skills that raised this card's
+                    // attack; the gain goes to CurrentAttack, apart from support buffs.
                     defendingCard.CrazeSources.Add(skill.GetHashCode());
                     defendingCard.CurrentAttack += skill.AffectValue;
                 }
@@ -645,7 +645,7 @@ namespace ElementalKingdoms.core
             // retaliate
             if (s.AffectType == (int)AffectType.Retaliate)
             {
-                if (CurrentPlayer.Battlefield[i - 1] != null)
+                if (i > 0 && CurrentPlayer.Battlefield[i - 1] != null)
                 {
                     BattleCard left = CurrentPlayer.Battlefield[i - 1];
 
@@ -653,7 +653,7 @@ namespace ElementalKingdoms.core
                     CounterAttack(left, s.AffectValue);
                 }
 
-                if (CurrentPlayer.Battlefield[i + 1] != null)
+                if (i < CurrentPlayer.Battlefield.Count - 1 && CurrentPlayer.Battlefield[i + 1] != null)
                 {
                     BattleCard right = CurrentPlayer.Battlefield[i + 1];
 
@@ -694,7 +694,10 @@ namespace ElementalKingdoms.core
                     int damageLeft = left.Attack(attackingCard, dmgDone);
                     log.DebugFormat("Did {0} damage to left target", damageLeft);
 
-                    AfterDamagingAttackSkills(i, attackingCard, left, damageLeft);
+                    if (damageLeft > 0)
+                    {
+                        AfterDamagingAttackSkills(i, attackingCard, left, damageLeft);
+                    }
                 }
 
                 // hit right enemy (note that i changes due to cards being destroyed)
@@ -705,7 +708,10 @@ namespace ElementalKingdoms.core
                     int damageRight = right.Attack(attackingCard, dmgDone);
                     log.DebugFormat("Did {0} damage to right target", damageRight);
 
-                    AfterDamagingAttackSkills(i, attackingCard, right, damageRight);
+                    if (damageRight > 0)
+                    {
+                        AfterDamagingAttackSkills(i, attackingCard, right, damageRight);
+                    }
                 }
             }
             else if (s.AffectType == (int)AffectType.RaceSlayer)
@@ -813,7 +819,8 @@ namespace ElementalKingdoms.core
                 if (skill.Type == SkillType.Exile)
                 {
                     int targetPosition = player.Battlefield.Count - 1;// last minion on the field
-                    BattleCard target = otherPlayer.Battlefield[targetPosition];
+                    // The opposite slot may be past the end of a shorter field: then there is no target.
+                    BattleCard target = targetPosition < otherPlayer.Battlefield.Count ? otherPlayer.Battlefield[targetPosition] : null;
 
                     log.DebugFormat("{0} -> pos: {1} target: {2}", skill.Name, targetPosition, target);
                     Exile(targetPosition, target, otherPlayer);
@@ -845,7 +852,7 @@ namespace ElementalKingdoms.core
 
         private void ApplyBattleFieldBuffsToTarget(BattleCard b, Skill s, BattleCard target, BattleUser player)
         {
-            // AffectValue2 selects the targets. 0 means only cards within one slot of the source.
+            // AffectValue2 selects the targets. 0 means only the cards in the slots next to the source.
             // 1 to 4 means only targets whose race value equals it. 5 means every own card except
             // the source. Anything above 5 throws.
             if (s.AffectValue2 == 0) // neighbour support - only applies to the two cards left and right of the source
@@ -871,6 +878,10 @@ namespace ElementalKingdoms.core
                     {
                         return;
                     }
+                }
+                else
+                {
+                    return;
                 }
             }
             else
@@ -929,7 +940,7 @@ namespace ElementalKingdoms.core
 
         private void DrawCard()
         {
-            if (CurrentPlayer.Deck.Count > 0 && CurrentPlayer.Hand.Count <= MAX_HAND_SIZE)
+            if (CurrentPlayer.Deck.Count > 0 && CurrentPlayer.Hand.Count < MAX_HAND_SIZE)
             {
                 // reset the card to battle start (deck is populated randomly in the frontend)
                 CurrentPlayer.Deck[0].Reset();
@@ -1054,43 +1065,41 @@ namespace ElementalKingdoms.core
 
             foreach (Skill skill in card.ActiveSkills().FindAll(x => x.LanchType == LaunchType.WhileOnBattlefield))
             {
+                // Each skill picks its own targets from the whole snapshot.
+                List<BattleCard> targets = others;
                 if (skill.AffectValue2 == 0) // neighbour support - only applies to the two cards left and right of the source
                 {
-                    others = new List<BattleCard>();
+                    targets = new List<BattleCard>();
                     if (idx > 0 && bf[idx - 1] != null)
                     {
-                        others.Add(bf[idx - 1]);
+                        targets.Add(bf[idx - 1]);
                     }
 
                     if (idx < bf.Count() - 1 && bf[idx + 1] != null)
                     {
-                        others.Add(bf[idx + 1]);
+                        targets.Add(bf[idx + 1]);
                     }
                 }
                 else
                 if (skill.AffectValue2 > 0 && skill.AffectValue2 < 5)
                 {
-                    others = others.FindAll(x => (int)x.Race == skill.AffectValue2);
+                    targets = others.FindAll(x => (int)x.Race == skill.AffectValue2);
                 }
 
                 // battle field skills
                 if (skill.Type == SkillType.HPIncrease)
                 {
-                    others.ForEach(target => target.BonusSkillHP -= skill.AffectValue);
+                    targets.ForEach(target => target.BonusSkillHP -= skill.AffectValue);
                 }
                 else if (skill.Type == SkillType.AttackIncrease)
                 {
                     // note that craze is a skill that has no representation in the database
                     // all cards have a chance to do craze when they get hit (whether or not they have any active skills)
-                    foreach (BattleCard target in others)
+                    foreach (BattleCard target in targets)
                     {
-                        // Craze gains are tracked by skill hash in CrazeSources, so they can be
-                        // separated from support buffs. Example: a support of 100 on a target with
-                        // crazes worth 30 lowers BonusSkillAttack by 70.
-                        int crazeBoni = target.ActiveSkills().FindAll(craze => craze.Type == SkillType.AttackIncreaseAfterReceivingDamage && target.CrazeSources.Contains(craze.GetHashCode())).Sum(x => x.AffectValue);
-
-                        // only remove buffs that are not crazy buffs
-                        target.BonusSkillAttack -= (skill.AffectValue - crazeBoni);
+                        // Craze goes to CurrentAttack, so BonusSkillAttack holds support buffs
+                        // alone and the whole support comes off.
+                        target.BonusSkillAttack -= skill.AffectValue;
                     }
                 }
             }               

@@ -59,7 +59,7 @@ namespace ElementalKingdoms.core
         }
 
         public int CurrentAttack { get; set; }
-        /// <summary>Attack from other cards' support skills and craze.</summary>
+        /// <summary>Attack from other cards' support skills.</summary>
         public int BonusSkillAttack { get; set; }
         /// <summary>
         /// HP from other cards' support skills: a gain heals by as much, a loss only lowers

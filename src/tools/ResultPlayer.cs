@@ -31,6 +31,12 @@ namespace ElementalKingdoms.tools
             }
         }
 
+        // Equal players give equal hashes: the level and the deck, as Equals compares them.
+        public override int GetHashCode()
+        {
+            return this.Level ^ this.Deck.GetHashCode();
+        }
+
         public override string ToString()
         {
             return string.Format("Lvl {0} {1}", this.Level, this.Deck.ToString());
