@@ -52,12 +52,13 @@ namespace ElementalKingdoms
 		}
 		private void AddQueryParams(NameValueCollection parameters)
 		{
+			// Only this call's parameters are sent; GetRequest clears them after its request, so
+			// no later request from this client sends them again.
+			QueryString.Clear();
 			if (parameters == null)
 				return;
 			foreach (var key in parameters.AllKeys)
 			{
-				// Parameters stay in QueryString after the call, so they are also sent with later
-				// requests from this client.
 				QueryString.Add(key, parameters[key]);
 			}
 		}
@@ -65,6 +66,7 @@ namespace ElementalKingdoms
 		{
 			AddQueryParams(queryParams);
 			string result = this.DownloadString(url);
+			QueryString.Clear();
 			return result;
 		}
 

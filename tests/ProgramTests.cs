@@ -122,6 +122,8 @@ namespace ElementalKingdoms.Tests
             // Nothing is left to do: the tutorial's two map battles (1000 and 1001) don't run again.
             Assert.Contains("Tutorial done: LostPoint 12", Run(0, "tutorial"));
             Assert.DoesNotContain(Directory.GetFiles(Path.Combine(Dir, "cache"), "*_userMapBattle.json"), f => File.ReadAllText(f).Contains("1002"));
+            // Every battle was answered, the manual one too: it sent its selected cards.
+            Assert.All(Directory.GetFiles(Path.Combine(Dir, "cache"), "*_userMapBattle.json"), f => Assert.Equal(1, (int)JObject.Parse(File.ReadAllText(f))["status"]));
         }
     }
 }

@@ -43,12 +43,16 @@ namespace ElementalKingdoms.Tests
         public void Cookies_the_account_host_sets_come_back_and_are_listed()
         {
             CookieAwareWebClient wc = new CookieAwareWebClient();
-            Assert.Contains("id=\"captcha_login\"", wc.GetRequest("http://account.standin.test/user/login", null));
+            // A second call with the same parameter sends it once, not joined to the first.
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Contains("id=\"captcha_login\"", wc.GetRequest("http://account.standin.test/user/login", new NameValueCollection() { { "gameid", "51" } }));
+            }
             // The stand-in answers the login POST only for the session cookie its form set.
-            string reply = wc.PostRequest("http://account.standin.test/user/login", new NameValueCollection() { { "un", "a@b.c" }, { "pw", "x" }, { "captcha_login", "" } });
+            string reply = wc.PostRequest("http://account.standin.test/user/login", new NameValueCollection() { { "gameid", "51" }, { "un", "a@b.c" }, { "pw", "x" }, { "captcha_login", "" } });
             Assert.StartsWith("1:", (string)JObject.Parse(reply)["loginstatus"]);
             Assert.Contains(wc.GetAllCookies().Cast<Cookie>(), c => c.Name == "arc_session");
-            Assert.Throws<WebException>(() => new CookieAwareWebClient().PostRequest("http://account.standin.test/user/login", new NameValueCollection() { { "un", "a@b.c" }, { "pw", "x" } }));
+            Assert.Throws<WebException>(() => new CookieAwareWebClient().PostRequest("http://account.standin.test/user/login", new NameValueCollection() { { "gameid", "51" }, { "un", "a@b.c" }, { "pw", "x" } }));
         }
     }
 }

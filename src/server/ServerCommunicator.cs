@@ -276,7 +276,8 @@ namespace ElementalKingdoms.server
             }
             log.DebugFormat("currentServerId: {0}", currentServerId);
             Servers = data2["list"].ToObject<List<ServerInfo>>();
-            Server = Servers.Find(x => x.Id == currentServerId);
+            // A saved server that is no longer listed gives way to the master's current one.
+            Server = Servers.Find(x => x.Id == currentServerId) ?? Servers.Find(x => x.Id == data2["current"]["GS_ID"].Value<int>());
             ConnectToServer(Server);
         }
 
@@ -488,7 +489,10 @@ namespace ElementalKingdoms.server
                 DownloadResource("registry_android.patch");
                 var dir = new DirectoryInfo("cache/resources/");
                 var files = dir.GetFiles("registry.txt", SearchOption.AllDirectories);
-                if (files.Length != 1) {
+                if (files.Length == 0) {
+                    throw new FileNotFoundException(String.Format("No registry.txt in {0}", dir.FullName));
+                }
+                if (files.Length > 1) {
                     log.WarnFormat("Multiple matches for registry.txt in {0}, using first", dir.FullName);
                 }
                 registryFile = files[0];
@@ -603,6 +607,7 @@ namespace ElementalKingdoms.server
             Process p = Process.Start(startInfo);
             p.WaitForExit();
             log.DebugFormat("disunity exited with code {0}", p.ExitCode);
+            p.Dispose();
 
             String extracted = file; // cache/resources/android/file.patch, cache/resources/android/file
             if (extracted.EndsWith(".patch")) {
@@ -637,6 +642,7 @@ namespace ElementalKingdoms.server
             Process p = Process.Start(startInfo);
             p.WaitForExit();
             log.DebugFormat("texconv exited with code {0}", p.ExitCode);
+            p.Dispose();
         }
 
         private void ConvertTGAFile(FileInfo f)
@@ -650,6 +656,8 @@ namespace ElementalKingdoms.server
 
             var newFile = "cache/resources/" + f.Name.ToLower().Replace(".tga", ".png");
             dupImage.Save(newFile);
+            dupImage.Dispose();
+            img.Image.Dispose();
         }
 
         public JObject UserMapBattle(int mapStageDetailId, bool isManual)
@@ -674,8 +682,9 @@ namespace ElementalKingdoms.server
             var sb = new StringBuilder();
             foreach (var card in selectedCards) {
                 sb.Append(card);
-                sb.Append("%2c");
+                sb.Append(",");
             }
+            data["Cards"] = sb.ToString();
             JObject json = PostRequest("mapstage.php?do=Battle", data);
 
             var filename = String.Format("cache/{0}_{1}_userMapBattle.json", Util.GetFilenameFriendlyCurrentTime(), mapStageDetailId);

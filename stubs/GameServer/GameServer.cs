@@ -41,7 +41,7 @@ namespace GameServerStandIn
         private readonly Random random = new Random();
         private readonly Dictionary<string, JObject> data = new Dictionary<string, JObject>();
         private readonly Dictionary<string, string[]> accounts = new Dictionary<string, string[]>();   // key: uin, password, token
-        private readonly HashSet<string> accountSessions = new HashSet<string>();
+        private readonly Dictionary<string, string> accountSessions = new Dictionary<string, string>();   // session -> device id
         private readonly Dictionary<string, string> masterSigns = new Dictionary<string, string>();   // MUid -> sign
         private readonly List<Player> players = new List<Player>();
 
@@ -245,16 +245,20 @@ namespace GameServerStandIn
         }
 
         /// <summary>
-        /// The account host: the login form sets a session cookie that the login POST must bring
-        /// back; the password of an account's first login is kept for the next ones.
+        /// The account host, for game 51 only: the login form sets a session cookie that the login
+        /// POST must bring back, and a guest without a device id plays as the device its session
+        /// came from; the password of an account's first login is kept for the next ones.
         /// </summary>
         private Response Account(Request r)
         {
             if (r.Path == "/index/getnotice") return Json(new { notice = "Welcome to the stand-in server" });
+            if (r.Param("gameid") != "51") return Fail("unknown game " + r.Param("gameid"));
             string[] account;
+            string device;
             if (r.Path == "/user/playasguest")
             {
-                account = AccountFor("guest:" + (r.Param("deviceid") ?? NewToken()));
+                accountSessions.TryGetValue(r.Cookies["arc_session"] ?? "", out device);
+                account = AccountFor("guest:" + (r.Param("deviceid") ?? device ?? NewToken()));
             }
             else if (r.Method == "GET")
             {
@@ -262,13 +266,13 @@ namespace GameServerStandIn
                     "<html><body><form method=\"post\"><input id=\"un\" name=\"un\"/><input id=\"pw\" name=\"pw\" type=\"password\"/>" +
                     "<input id=\"captcha_login\" name=\"captcha_login\"/></form></body></html>") };
                 string session = NewToken();
-                accountSessions.Add(session);
+                accountSessions[session] = r.Param("deviceid");
                 form.Cookies.Add("arc_session=" + session);
                 return form;
             }
             else
             {
-                if (!accountSessions.Contains(r.Cookies["arc_session"] ?? "")) return new Response() { Status = 403, Body = Encoding.UTF8.GetBytes("no session") };
+                if (!accountSessions.ContainsKey(r.Cookies["arc_session"] ?? "")) return new Response() { Status = 403, Body = Encoding.UTF8.GetBytes("no session") };
                 if (string.IsNullOrEmpty(r.Form["un"]) || string.IsNullOrEmpty(r.Form["pw"])) return Json(null, 0, "missing user name or password");
                 account = AccountFor(r.Form["un"]);
                 if (account[1] == null) account[1] = r.Form["pw"];
@@ -354,6 +358,7 @@ namespace GameServerStandIn
                 case "mapstage.php?Battle":
                     int battleId = int.Parse(r.Param("battleid") ?? "0");
                     if (!p.Battles.ContainsKey(battleId)) return Fail("no battle " + battleId);
+                    if (r.Param("isManual") == "1" && string.IsNullOrEmpty(r.Param("Cards"))) return Fail("a manual battle needs selected cards");
                     return Json(new { BattleId = battleId, Win = p.Battles[battleId] ? 1 : 0 });
                 case "maze.php?Show":
                 case "maze.php?Info":
