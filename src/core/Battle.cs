@@ -558,9 +558,7 @@ namespace ElementalKingdoms.core
                 {
                     log.DebugFormat("Craze - increasing damage by {0} (skill id: {1})", 
                         skill.AffectValue, skill.GetHashCode());
-                    // The skill's hash is recorded among the craze skills that raised this card's
-                    // attack; the gain goes to CurrentAttack, apart from support buffs.
-                    defendingCard.CrazeSources.Add(skill.GetHashCode());
+                    // The gain goes to CurrentAttack, apart from support buffs.
                     defendingCard.CurrentAttack += skill.AffectValue;
                 }
                 else if (skill.Type == SkillType.Burn)

@@ -30,7 +30,6 @@ namespace ElementalKingdoms.core
             skills = userCard.ActiveSkills();
             BaseHP = card.HpArray[userCard.Level];
             baseAttack = card.AttackArray[userCard.Level];
-            CrazeSources = new HashSet<int>();
             Reset();
         }
 
@@ -89,9 +88,6 @@ namespace ElementalKingdoms.core
         public bool Laceration { get; set; }
         /// <summary>Damage the card takes at its EndOfTurn, once.</summary>
         public int Poison { get; set; }
-
-        /// <summary>Hashes of the craze skills that raised this card's attack.</summary>
-        public HashSet<int> CrazeSources { get; private set; }
 
         public bool HasAffliction
         {
@@ -193,7 +189,6 @@ namespace ElementalKingdoms.core
             Stunned = Confused = Trapped = Frozen = Paralyzed = Laceration = false;
             Poison = 0;
             burns.Clear();
-            CrazeSources.Clear();
             runeSkills.Clear();
         }
 
