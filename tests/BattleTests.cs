@@ -252,10 +252,10 @@ namespace ElementalKingdoms.Tests
             {
                 battle.AttackPlayer.Battlefield.Add(Card(2, 5, skillNew));
             }
-            BattleCard archer = Card(6, 5);
+            BattleCard archer = Card(6, 5), middle = battle.AttackPlayer.Battlefield[1];
             archer.CurrentAttack = 100;
-            Step(battle, "Attack", 1, archer, battle.AttackPlayer.Battlefield[1]);
-            Assert.Equal(battle.AttackPlayer.Battlefield[1].BaseHP - 40, battle.AttackPlayer.Battlefield[1].CurrentHP);
+            Step(battle, "Attack", 1, archer, middle);
+            Assert.Equal(middle.BaseHP - 40, middle.CurrentHP);
             Assert.Equal(archer.BaseHP, archer.CurrentHP);
         }
 
