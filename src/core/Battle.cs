@@ -69,8 +69,6 @@ namespace ElementalKingdoms.core
                 // (no idea what type it is) has different stats for "thief" and "legendary thief"
                 SwitchPlayers();
 
-                IsLegendaryThief();
-
                 // Cards whose names are not listed keep their normal stats.
                 foreach (BattleCard card in DefendPlayer.Deck)
                 {
@@ -467,13 +465,13 @@ namespace ElementalKingdoms.core
                 }
 
                 //normal attack of the card
-                int damageDelt = defendingCard.Attack(attackingCard, attackingCard.CurrentTotalAttack);
-                log.DebugFormat("Did {0} damage to the target", damageDelt);
+                int damageDealt = defendingCard.Attack(attackingCard, attackingCard.CurrentTotalAttack);
+                log.DebugFormat("Did {0} damage to the target", damageDealt);
                     
                 // process after-attack-damage skills of the attacker card
-                if (damageDelt > 0)
+                if (damageDealt > 0)
                 {
-                    AfterDamagingAttackSkills(i, attackingCard, defendingCard, damageDelt);
+                    AfterDamagingAttackSkills(i, attackingCard, defendingCard, damageDealt);
 
                     // "multi hit" skills (which have BeforeAttack type btw, no idea why)
                     foreach (Skill skill in attackingCard.ActiveSkills().FindAll(x => x.LanchType == LaunchType.BeforeAttack &&
@@ -481,7 +479,7 @@ namespace ElementalKingdoms.core
                     {
                         // Multi-hit runs after the main target's after-damage skills and reuses
                         // the damage the main target took, not the attacker's total attack.
-                        MultiHit(i, attackingCard, defendingCard, damageDelt, skill);
+                        MultiHit(i, attackingCard, defendingCard, damageDealt, skill);
                     }
                 }
             }
@@ -601,7 +599,7 @@ namespace ElementalKingdoms.core
         private void UseSkill(int i, BattleCard attackingCard, BattleCard defendingCard, Skill s)
         {
             log.DebugFormat("Using skill {0} {1} {2} {3}", s.Name, s.LanchCondition, s.SkillCategory, s.Type);
-            SkillExecutor x = new SkillExecutor(s, CurrentPlayer, TargetPlayer, attackingCard);
+            new SkillExecutor(s, CurrentPlayer, TargetPlayer, attackingCard);
 
             if (s.Type == SkillType.Resurrection && s.AffectType == (int)AffectType.Reincarnation)
             {
@@ -716,7 +714,7 @@ namespace ElementalKingdoms.core
             {
                 // The battlefield is copied before iterating because a chained hit can kill a
                 // card, and Die then removes it from the live battlefield.
-                foreach (BattleCard defender in TargetPlayer.Battlefield.ToList<BattleCard>().FindAll(
+                foreach (BattleCard defender in TargetPlayer.Battlefield.ToList().FindAll(
                     x => x != defendingCard && x.Name == defendingCard.Name))
                 {
                     // Example: 400 damage to the main target with value 50 deals 200 to each other
@@ -812,7 +810,7 @@ namespace ElementalKingdoms.core
             {
                 log.DebugFormat("Activating OnEnterBattlefield skill {0} {1} {2} {3} {4}", skill.Name, skill.LanchCondition, 
                     skill.SkillCategory, skill.Type, skill.AffectValue);
-                SkillExecutor x = new SkillExecutor(skill, player, otherPlayer, b);
+                new SkillExecutor(skill, player, otherPlayer, b);
 
                 if (skill.Type == SkillType.Exile)
                 {
@@ -997,7 +995,7 @@ namespace ElementalKingdoms.core
             foreach (Skill skill in defendingCard.ActiveSkills().FindAll(x => x.LanchType == LaunchType.OnDeath))
             {
                 log.DebugFormat("Fireing OnDeath skill {0}", skill.Name);
-                SkillExecutor x = new SkillExecutor(skill, deadCardPlayer, survivorPlayer, defendingCard);
+                new SkillExecutor(skill, deadCardPlayer, survivorPlayer, defendingCard);
 
                 // reanimate when target dies
                 if (skill.Type == SkillType.Resurrection && skill.AffectType == (int)AffectType.Reanimate)
@@ -1020,7 +1018,7 @@ namespace ElementalKingdoms.core
             foreach (Skill skill in defendingCard.ActiveSkills().FindAll(x => x.LanchType == LaunchType.AfterDeath))
             {
                 log.DebugFormat("Executing AfterDeath skill {0}", skill.Name);
-                SkillExecutor x = new SkillExecutor(skill, deadCardPlayer, survivorPlayer, defendingCard);
+                new SkillExecutor(skill, deadCardPlayer, survivorPlayer, defendingCard);
 
                 if (skill.Type == SkillType.Resurrection && Util.PercentChance(skill.AffectValue))
                 {
@@ -1059,7 +1057,7 @@ namespace ElementalKingdoms.core
             int idx = bf.IndexOf(card);
             // Snapshot of the source's teammates, taken while the dying card is still on the field
             // so its index is valid.
-            List<BattleCard> others = bf.ToList<BattleCard>().FindAll(x => x != card).ToList<BattleCard>();
+            List<BattleCard> others = bf.ToList().FindAll(x => x != card);
 
             foreach (Skill skill in card.ActiveSkills().FindAll(x => x.LanchType == LaunchType.WhileOnBattlefield))
             {
