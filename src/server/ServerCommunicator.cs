@@ -174,9 +174,7 @@ namespace ElementalKingdoms.server
                 log.WarnFormat("Empty response");
                 return null;
             }
-            JObject json = JObject.Parse(response);
-            
-            return json;
+            return JObject.Parse(response);
         }
 
         public bool Connect()
@@ -204,8 +202,7 @@ namespace ElementalKingdoms.server
             JObject json = JObject.Parse(response);
             log.Debug("Received guest login response");
             
-            JToken loginToken = json.GetValue("loginstatus");
-            string loginstatus = loginToken.ToString();
+            string loginstatus = json.GetValue("loginstatus").ToString();
             string[] tokens = loginstatus.Split(':');
             Uin = tokens[1];
             DeviceToken = tokens[3];
@@ -214,10 +211,10 @@ namespace ElementalKingdoms.server
             data["platform"] = "android";
             data["sdkvcode"] = "2.0";
 
-            response = wc.GetRequest(url, data);
+            wc.GetRequest(url, data);
 
             url = ARK_URL + "index/getnotice";
-            response = wc.GetRequest(url, data);
+            wc.GetRequest(url, data);
         }
 
         public void ArcLogin()
@@ -250,7 +247,7 @@ namespace ElementalKingdoms.server
 
         public void EKLogin()
         {
-            String url = "http://master.ek.ifreeteam.com/mpassport.php?do=plogin";
+            String url = EK_MASTER_URL + "mpassport.php?do=plogin";
             NameValueCollection data = new NameValueCollection();
             data["plat"] = "pwe";
             data["uin"] = this.Uin;
@@ -262,9 +259,9 @@ namespace ElementalKingdoms.server
 
             JObject json = JObject.Parse(response);
             log.Debug("Received master login response");
-            JToken data2 = json.GetValue("data");
-            isNew = data2["new"].Value<bool>();
-            JToken uinfo = data2["uinfo"];
+            JToken loginData = json.GetValue("data");
+            isNew = loginData["new"].Value<bool>();
+            JToken uinfo = loginData["uinfo"];
             MUid = uinfo["MUid"].ToString();
             sign = uinfo["sign"].ToString();
             ppsign = uinfo["ppsign"].ToString();
@@ -272,12 +269,12 @@ namespace ElementalKingdoms.server
             
             var currentServerId = Settings.Default.selectedServerId;
             if (currentServerId == 0) {
-                currentServerId = data2["current"]["GS_ID"].Value<int>();
+                currentServerId = loginData["current"]["GS_ID"].Value<int>();
             }
             log.DebugFormat("currentServerId: {0}", currentServerId);
-            Servers = data2["list"].ToObject<List<ServerInfo>>();
+            Servers = loginData["list"].ToObject<List<ServerInfo>>();
             // A saved server that is no longer listed gives way to the master's current one.
-            Server = Servers.Find(x => x.Id == currentServerId) ?? Servers.Find(x => x.Id == data2["current"]["GS_ID"].Value<int>());
+            Server = Servers.Find(x => x.Id == currentServerId) ?? Servers.Find(x => x.Id == loginData["current"]["GS_ID"].Value<int>());
             ConnectToServer(Server);
         }
 
@@ -330,7 +327,7 @@ namespace ElementalKingdoms.server
                     data["NickName"] = Util.GenerateName();
                     data["InviteCode"] = "INVITE_CODE";
                     data["Sex"] = "0";
-                    log.InfoFormat("Registering nickname {0}", data["NickName"].ToString());
+                    log.InfoFormat("Registering nickname {0}", data["NickName"]);
                     json = PostRequest("user.php?do=EditNickName", data);
                     log.Debug(json.ToString());
                     status = json["status"].Value<int>();
@@ -468,7 +465,7 @@ namespace ElementalKingdoms.server
             JsonLoader.LoadLeague();
         }
 
-        public void GetCDLUrl()
+        public void GetCdnUrl()
         {
             JObject json = GetRequest("login.php?do=cdnurl", null);
             cdn_url = json["data"]["cdnurl"].ToString() + "public/wp8/";
@@ -583,7 +580,7 @@ namespace ElementalKingdoms.server
         private void DownloadResource(String resource_file)
         {
             if (cdn_url.Length == 0) {
-                GetCDLUrl();
+                GetCdnUrl();
             }
 
             String url = String.Format("{0}{1}", cdn_url, resource_file);
@@ -697,8 +694,7 @@ namespace ElementalKingdoms.server
         {
             var data = new NameValueCollection();
             data["MapStageId"] = mapStageId.ToString();
-            JObject json = PostRequest("maze.php?do=Show", data);
-            return json;
+            return PostRequest("maze.php?do=Show", data);
         }
 
         public void ResetTower(int mapStageId)
@@ -713,9 +709,7 @@ namespace ElementalKingdoms.server
             var data = new NameValueCollection();
             data["MapStageId"] = mapStageId.ToString();
             data["Layer"] = layer.ToString();
-            JObject json = PostRequest("maze.php?do=Info", data);
-
-            return json;
+            return PostRequest("maze.php?do=Info", data);
         }
 
         public JObject FightTowerBattle(int mapStageId, int layer, int targetIndex)
@@ -725,9 +719,7 @@ namespace ElementalKingdoms.server
             data["Layer"] = layer.ToString();
             data["ItemIndex"] = targetIndex.ToString();
             data["manual"] = "0";
-            JObject json = PostRequest("maze.php?do=Battle", data);
-
-            return json;
+            return PostRequest("maze.php?do=Battle", data);
         }
 
         public void SetDefaultCardGroup(int groupId)
@@ -766,8 +758,7 @@ namespace ElementalKingdoms.server
 
         public JObject GetShopGoods()
         {
-            JObject json = GetRequest("shopnew.php?do=GetGoods", null);
-            return json;
+            return GetRequest("shopnew.php?do=GetGoods", null);
         }
 
         public void GetFreeCards()
@@ -787,12 +778,12 @@ namespace ElementalKingdoms.server
 
         public void GetSalary()
         {
-            JObject json = GetRequest("user.php?do=GetUserSalary", null);
+            GetRequest("user.php?do=GetUserSalary", null);
         }
 
         public void GetRewards()
         {
-            JObject json = GetRequest("user.php?do=AwardSalary", null);
+            GetRequest("user.php?do=AwardSalary", null);
         }
 
         public void GetWelfare()
@@ -803,12 +794,12 @@ namespace ElementalKingdoms.server
 
         public void GetFriendlyMatchPlayers()
         {
-            JObject json = GetRequest("arena.php?do=GetCompetitors", null);
+            GetRequest("arena.php?do=GetCompetitors", null);
         }
 
         public void TutorialStore()
         {
-            JObject json = GetRequest("shopnew.php?do=GetGoodsNewbie", null);
+            GetRequest("shopnew.php?do=GetGoodsNewbie", null);
             EditFresh("11_5");
             var data = new NameValueCollection();
             data["GoodsId"] = "4";
@@ -843,8 +834,8 @@ namespace ElementalKingdoms.server
                 EditLostPoint(8);
                 SetDefaultCardGroup(groupId);
 
-                JObject json2 = GetUserCards();
-                var userCards = json2["data"]["Cards"].ToList();
+                JObject cardsJson = GetUserCards();
+                var userCards = cardsJson["data"]["Cards"].ToList();
                 var userCardIds = new List<int>();
                 foreach (var card in userCards) {
                     userCardIds.Add(card["UserCardId"].Value<int>());
@@ -857,8 +848,8 @@ namespace ElementalKingdoms.server
                 EditLostPoint(12);
 
                 EditFresh("2_17");
-                JObject json3 = UserMapBattle(2, true);
-                var battleId = json3["data"]["BattleId"].Value<String>();
+                JObject battleJson = UserMapBattle(2, true);
+                var battleId = battleJson["data"]["BattleId"].Value<String>();
                 MapStageBattle(2, false, battleId);
 
                 GetUserInfo();
