@@ -23,8 +23,7 @@ namespace ElementalKingdoms.tools
 
             // Execute(0) sets no time limit, so all configured simulations run. The result is
             // merged into the results cache and saved there.
-            MultiBattleExecutor mb = new MultiBattleExecutor(attacker, defender);
-            mb.Execute(0);
+            new MultiBattleExecutor(attacker, defender).Execute(0);
         }
 
 
@@ -68,12 +67,12 @@ namespace ElementalKingdoms.tools
                     if (activeSkills.Find(x => x.Type == st.Key) != null)
                     {
                         //list the card only if it has more than 1500 HP, with less hp its useless
-                        Card card =  Card.Cards.Find(x => x.Id == uc.CardId);
+                        Card card = Card.Cards.Find(x => x.Id == uc.CardId);
                         if (card.HpArray[uc.Level] > 1500)
                         {
                             // Matching cards are only written to the console; they are not added
                             // to any deck.
-                            Console.WriteLine("{0}", Card.Cards.Find(x => x.Id == uc.CardId).Name);
+                            Console.WriteLine("{0}", card.Name);
                         }
                         
                     }
@@ -118,9 +117,9 @@ namespace ElementalKingdoms.tools
             this.AddOrIncrease(skillTypePriority, SkillType.Resurrection, 1);
             foreach (UserCard card in this.Defender.UserDeck.Cards)
             {
-                foreach (Skill estSkill in card.ActiveSkills())
+                foreach (Skill defenderSkill in card.ActiveSkills())
                 {
-                    switch (estSkill.Type)
+                    switch (defenderSkill.Type)
                     {
                         case SkillType.Exile:
                             this.AddOrIncrease(skillTypePriority, SkillType.Immunity, 1);
