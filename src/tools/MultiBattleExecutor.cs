@@ -52,7 +52,7 @@ namespace ElementalKingdoms.tools
 
             // Each iteration plays a fresh Battle to the end. All result fields are updated only
             // inside the lock, because iterations run concurrently.
-            System.Threading.Tasks.Parallel.For(0, iterations, new ParallelOptions() { MaxDegreeOfParallelism = 64 }, (i, loopState) =>
+            Parallel.For(0, iterations, new ParallelOptions() { MaxDegreeOfParallelism = 64 }, (i, loopState) =>
             {
                 var b = this.InitializeBattle(); //initialize a new battle from the attacker perspective
                 while (!b.Finished)
@@ -161,9 +161,9 @@ namespace ElementalKingdoms.tools
             using (StreamReader r = new StreamReader(path, Encoding.UTF8))
             {
 
-                var line = r.ReadToEnd();
+                var json = r.ReadToEnd();
 
-                Results = JsonConvert.DeserializeObject<List<BattleResult>>(line);
+                Results = JsonConvert.DeserializeObject<List<BattleResult>>(json);
 
             }
 
@@ -171,9 +171,9 @@ namespace ElementalKingdoms.tools
       
         public static void Save()
         {
-            string serialized = Newtonsoft.Json.JsonConvert.SerializeObject(Results, Formatting.Indented);
+            string serialized = JsonConvert.SerializeObject(Results, Formatting.Indented);
             // The cache directory must exist, or WriteAllText throws DirectoryNotFoundException.
-            System.IO.File.WriteAllText("cache/results.json", serialized);
+            File.WriteAllText("cache/results.json", serialized);
         }
 
         
