@@ -15,19 +15,19 @@ namespace ElementalKingdoms.core
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
-        UserRune r;
+        UserRune rune;
 
         [JsonIgnore]
         public bool Active { get; private set; }
         [JsonIgnore]
         public int NumActivationsLeft { get; private set; }
         [JsonIgnore]
-        public int RuneId { get { return r.RuneId; } }
+        public int RuneId { get { return rune.RuneId; } }
 
-        public BattleRune(UserRune r)
+        public BattleRune(UserRune rune)
         {
-            this.r = r;
-            this.NumActivationsLeft = r.BaseRune.SkillTimes;
+            this.rune = rune;
+            this.NumActivationsLeft = rune.BaseRune.SkillTimes;
         }
 
         public void Activate(BattleUser you, BattleUser opponent, int round)
@@ -41,27 +41,27 @@ namespace ElementalKingdoms.core
             }
 
             // A slide of 1 checks your own zones or HP; any other value checks the opponent's.
-            BattleUser zoneOwner = (r.BaseRune.SkillConditionSlide == 1) ? you : opponent;
+            BattleUser zoneOwner = (rune.BaseRune.SkillConditionSlide == 1) ? you : opponent;
             bool use = false;
-            switch (r.BaseRune.SkillConditionType)
+            switch (rune.BaseRune.SkillConditionType)
             {
-                case 1: use = CheckNumberOfCardsInZone(zoneOwner.Hand, r.BaseRune.SkillConditionValue, r.BaseRune.SkillConditionCompare, r.BaseRune.SkillConditionRace); break;
-                case 2: use = CheckNumberOfCardsInZone(zoneOwner.Cemetary, r.BaseRune.SkillConditionValue, r.BaseRune.SkillConditionCompare, r.BaseRune.SkillConditionRace); break;
-                case 3: use = CheckNumberOfCardsInZone(zoneOwner.Deck, r.BaseRune.SkillConditionValue, r.BaseRune.SkillConditionCompare, r.BaseRune.SkillConditionRace); break;
-                case 4: use = CheckNumberOfCardsInZone(zoneOwner.Battlefield.All, r.BaseRune.SkillConditionValue, r.BaseRune.SkillConditionCompare, r.BaseRune.SkillConditionRace); break;
+                case 1: use = CheckNumberOfCardsInZone(zoneOwner.Hand, rune.BaseRune.SkillConditionValue, rune.BaseRune.SkillConditionCompare, rune.BaseRune.SkillConditionRace); break;
+                case 2: use = CheckNumberOfCardsInZone(zoneOwner.Cemetary, rune.BaseRune.SkillConditionValue, rune.BaseRune.SkillConditionCompare, rune.BaseRune.SkillConditionRace); break;
+                case 3: use = CheckNumberOfCardsInZone(zoneOwner.Deck, rune.BaseRune.SkillConditionValue, rune.BaseRune.SkillConditionCompare, rune.BaseRune.SkillConditionRace); break;
+                case 4: use = CheckNumberOfCardsInZone(zoneOwner.Battlefield.All, rune.BaseRune.SkillConditionValue, rune.BaseRune.SkillConditionCompare, rune.BaseRune.SkillConditionRace); break;
                 case 5:
                     // Strictly greater, so a value of 10 first fires in round 11.
-                    if (round > r.BaseRune.SkillConditionValue)
+                    if (round > rune.BaseRune.SkillConditionValue)
                     {
-                        log.DebugFormat("Activating rune {0}", r.BaseRune.Name);
+                        log.DebugFormat("Activating rune {0}", rune.BaseRune.Name);
                         use = true;
                     }
                     break;
                 case 6:
                     // Integer percent: 29 of 100 HP gives 29, so a value of 30 fires.
-                    if (r.BaseRune.SkillConditionValue > (zoneOwner.CurrentHP * 100 / zoneOwner.MaxHP))
+                    if (rune.BaseRune.SkillConditionValue > (zoneOwner.CurrentHP * 100 / zoneOwner.MaxHP))
                     {
-                        log.DebugFormat("HP less then trigger HP, activating {0}", r.BaseRune.Name);
+                        log.DebugFormat("HP less then trigger HP, activating {0}", rune.BaseRune.Name);
                         use = true;
                     }
                     break;
@@ -75,9 +75,7 @@ namespace ElementalKingdoms.core
 
         private bool CheckNumberOfCardsInZone(List<BattleCard> zone, int amount, int compareType, int race)
         {
-            int realAmount;
-
-            realAmount = zone.Count;
+            int realAmount = zone.Count;
 
             // A race of 0 counts every card in the zone.
             if (race != 0)
@@ -97,18 +95,18 @@ namespace ElementalKingdoms.core
 
         private void UseSkill(BattleUser you, BattleUser opponent)
         {
-            Skill skill = r.GetSkill();
+            Skill skill = rune.GetSkill();
             // Runes-launched skills need at least one card on your battlefield; skipping here uses
             // no activation.
             if (skill.LanchType == LaunchType.Runes && you.Battlefield.Count == 0)
             {
-                log.DebugFormat("No cards on your battlefield, not activating {0}", r.Name);
+                log.DebugFormat("No cards on your battlefield, not activating {0}", rune.Name);
                 return;
             }
             Active = true;
             NumActivationsLeft--;
             // With SkillTimes 3 and one use made, this logs "1/3".
-            log.InfoFormat("Activating rune {0} skill {1} (activation {2}/{3})", r.Name, skill.Name, r.BaseRune.SkillTimes - NumActivationsLeft, r.BaseRune.SkillTimes);
+            log.InfoFormat("Activating rune {0} skill {1} (activation {2}/{3})", rune.Name, skill.Name, rune.BaseRune.SkillTimes - NumActivationsLeft, rune.BaseRune.SkillTimes);
             new SkillExecutor(skill, you, opponent, null);
         }
     }
