@@ -31,9 +31,8 @@ namespace ElementalKingdoms.core
             get
             {
                 List<UserCard> result = new List<UserCard>();
-                string list = CardList;
                 string[] details;
-                foreach (string card in list.Split(','))
+                foreach (string card in CardList.Split(','))
                 {
                     details = card.Split('_');
                     int cardId = int.Parse(details[0]);
@@ -56,9 +55,8 @@ namespace ElementalKingdoms.core
             get
             {
                 List<UserRune> result = new List<UserRune>();
-                string list = RuneList;
                 string[] details;
-                foreach (string rune in list.Split(','))
+                foreach (string rune in RuneList.Split(','))
                 {
                     details = rune.Split('_');
                     int runeId = int.Parse(details[0]);
